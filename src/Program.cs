@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using ABB.Robotics.RobotStudio;
 using System.Reflection;
@@ -49,8 +48,8 @@ namespace RobotStudio.FleetManagement.ConsoleHost
             {
                 // Options are matched by prefix, ignoring case, anywhere after the job file; the
                 // first match wins and later duplicates are ignored.
-                var userArg = ((IEnumerable<string>) args).FirstOrDefault(s => s.StartsWith("/user:", StringComparison.OrdinalIgnoreCase));
-                var pwArg = ((IEnumerable<string>) args).FirstOrDefault(s => s.StartsWith("/password:", StringComparison.OrdinalIgnoreCase));
+                var userArg = args.FirstOrDefault(s => s.StartsWith("/user:", StringComparison.OrdinalIgnoreCase));
+                var pwArg = args.FirstOrDefault(s => s.StartsWith("/password:", StringComparison.OrdinalIgnoreCase));
                 // Both options are required together; with either missing nothing runs.
                 if (userArg == null || pwArg == null)
                 {
