@@ -119,12 +119,11 @@ namespace RobotStudio.FleetManagement.ConsoleHost
                 }
 
                 Console.WriteLine("Starting execution");
-                var stage = JobExecutionStage.Execution;
                 try
                 {
                     // Wait blocks until the run ends and wraps any failure in an
                     // AggregateException, which the catch below prints.
-                    using (var runHost = new JobRunHost(job, stage, OnDeviceUpdated, _rsDir))
+                    using (var runHost = new JobRunHost(job, JobExecutionStage.Execution, OnDeviceUpdated, _rsDir))
                     {
                         runHost.Run().Wait();
                     }
